@@ -206,7 +206,7 @@ public sealed class NlpAnnotationPlugin : IReaderAnnotationPlugin
     {
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var words = new List<string>();
-        foreach (var token in text.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var token in text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries))
         {
             var trimmed = token.Trim(',', '.', ';', ':', '!', '?', '"', '\'', '(', ')', '[', ']');
             if (trimmed.Length <= 1)

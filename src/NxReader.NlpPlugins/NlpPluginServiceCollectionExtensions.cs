@@ -5,6 +5,7 @@ using NxReader.Core.Contracts;
 using NxReader.Core.Contracts.Plugins;
 using NxReader.NlpPlugins.ReadAloud;
 using NxNlp.Translation;
+using NxNlp.Llm;
 
 namespace NxReader.NlpPlugins;
 
@@ -19,6 +20,10 @@ public static class NlpPluginServiceCollectionExtensions
 
         services.TryAddSingleton<TranslationCoordinator>(sp =>
             new TranslationCoordinator(
+                sp.GetService<System.Net.Http.HttpClient>() ?? new System.Net.Http.HttpClient()));
+
+        services.TryAddSingleton<ILlmQueryFactory>(sp =>
+            new LlmQueryFactory(
                 sp.GetService<System.Net.Http.HttpClient>() ?? new System.Net.Http.HttpClient()));
 
         services.TryAddSingleton<IWordLookupCache, MemoryWordLookupCache>();
