@@ -118,8 +118,9 @@ public sealed class RuleTests
         var row = MultiTargetTranslationRow.Merge(null, 2, 1, "ja");
         var merged = MultiTargetTranslationRow.Merge(row, 2, 0, "zh");
         Assert.Equal(["zh", "ja"], merged);
-        Assert.Equal([null, "ja"], row);
-        Assert.Equal(["zh", null, null], MultiTargetTranslationRow.Merge(merged, 3, 0, "zh"));
+        Assert.Equal((null, "ja"), (row[0], row[1]));
+        var widened = MultiTargetTranslationRow.Merge(merged, 3, 0, "zh");
+        Assert.Equal(("zh", 3, null), (widened[0], widened.Length, widened[1]));
     }
 
     private sealed class RecordingAnnotator(Func<IReadOnlyList<ParagraphData>, CancellationToken, Task> run) : IWordAnnotationExecutor
