@@ -13,6 +13,7 @@ namespace ReaderHost;
 internal sealed class ConsoleReaderHost(
     string html, ReaderEasyReadMode mode, string sourceLanguage, IReadOnlyList<string> targetLanguages) : IReaderTranslationHost
 {
+    private readonly string _paragraphJson = JsonSerializer.Serialize(Paragraphs(html).Select((text, index) => new { index, text }));
     private string _lastProgress = "";
     private long _lastActivityTicks = DateTime.UtcNow.Ticks;
 
@@ -46,7 +47,7 @@ internal sealed class ConsoleReaderHost(
         Task.FromResult<string?>(JsonSerializer.Serialize(new { topParaIdx = Viewport.TopParaIdx, bottomParaIdx = Viewport.BottomParaIdx }));
 
     public Task<string?> ReadParagraphTextsJsonAsync() =>
-        Task.FromResult<string?>(JsonSerializer.Serialize(Paragraphs(html).Select((text, index) => new { index, text })));
+        Task.FromResult<string?>(_paragraphJson);
 
     public Task SetParallelTranslationSessionAsync(int sessionVersion) => Print($"[session] parallel session {sessionVersion}");
 
@@ -88,7 +89,8 @@ internal sealed class ConsoleReaderHost(
             ShownSentences[source] = row;
             Console.WriteLine($"[content view] {id}: {source} => {string.Join(" | ", row)}");
         }
-        return Print(null);
+        Touch();
+        return Task.CompletedTask;
     }
 
     public Task PushParallelSentencesAsync(
@@ -100,7 +102,8 @@ internal sealed class ConsoleReaderHost(
             ShownSentences[id] = row;
             Console.WriteLine($"[parallel {ready}/{total} session={sessionVersion}] {id}: {sourceSentences.GetValueOrDefault(id, id)} => {string.Join(" | ", row)}");
         }
-        return Print(null);
+        Touch();
+        return Task.CompletedTask;
     }
 
     /// <summary>Waits until the workflow has been quiet for a second and a half (at most a minute).</summary>
@@ -117,11 +120,10 @@ internal sealed class ConsoleReaderHost(
 
     private void Touch() => Interlocked.Exchange(ref _lastActivityTicks, DateTime.UtcNow.Ticks);
 
-    private Task Print(string? line)
+    private Task Print(string line)
     {
         Touch();
-        if (line is not null)
-            Console.WriteLine(line);
+        Console.WriteLine(line);
         return Task.CompletedTask;
     }
 }
