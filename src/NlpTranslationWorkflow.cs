@@ -1012,7 +1012,7 @@ public sealed class NlpTranslationWorkflow : IReaderTranslationWorkflow, IReader
             : fakeSentences;
 
         return SerializeResult(
-            readingMode,
+            ReaderModeState.GetAnnotationTransportMode(_host.EasyReadMode),
             wordOverlay,
             sourceLang,
             fakeWords,

@@ -103,6 +103,7 @@ internal sealed class ReaderCommands : IDisposable
     private async Task ChapterAsync(string file, string mode, IReadOnlyList<string> targets)
     {
         _workflow?.Dispose();
+        _workflow = null;
         var readingMode = mode switch
         {
             "words" => ReaderEasyReadMode.Words,

@@ -82,7 +82,8 @@ public sealed class NlpDigestProvider : IReaderDigestProvider
             json = json.Trim();
         }
 
-        var root = JsonDocument.Parse(json).RootElement;
+        using var document = JsonDocument.Parse(json);
+        var root = document.RootElement;
 
         var summarySource = root.TryGetProperty("summary", out var summaryObj) && summaryObj.TryGetProperty("source", out var ss) ? ss.GetString() ?? "" : "";
         var summaryTarget = root.TryGetProperty("summary", out var summaryObj2) && summaryObj2.TryGetProperty("target", out var st) ? st.GetString() ?? "" : "";

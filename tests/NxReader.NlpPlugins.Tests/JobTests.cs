@@ -273,6 +273,23 @@ public sealed class JobTests(LlmServerFixture llm)
         Assert.Equal([0, 1, 2], highlights.Distinct());
         Assert.Contains("[tts zh-CN speed=0] 灯塔在海湾边上。", spoken.ToString());
         Assert.False(plugin.IsPlaying);
+
+        using var failingSp = llm.BuildServices(readAloud: new FailingReadAloudProvider());
+        var failing = failingSp.CreateScope().ServiceProvider.GetRequiredService<IReaderReadAloudPlugin>();
+        var failedEnded = 0;
+        failing.OnPlaybackEnded += () => failedEnded++;
+        await failing.StartAsync([new(0, "The lamp turned slowly over the water.")]);
+        await TestReaderHost.WaitUntilAsync(() => failedEnded == 1);
+        Assert.False(failing.IsPlaying);
+    }
+
+    /// <summary>A speech device that fails on every sentence.</summary>
+    private sealed class FailingReadAloudProvider : IReadAloudProvider
+    {
+        public bool IsSpeaking => false;
+        public Task SpeakAsync(string text, string? language, int speed, CancellationToken ct = default) =>
+            Task.FromException(new IOException("audio device lost"));
+        public void Stop() { }
     }
 
     [Fact]

@@ -49,6 +49,25 @@ public sealed class RuleTests
         Assert.Equal(Enumerable.Range(14, 6).Concat(Enumerable.Range(22, 6)), calls[1]);
         Assert.Equal((14, 14), (scheduler.TotalSubmitted, scheduler.TotalCompleted));
         Assert.Contains("[t] Sentence 20.", ready);
+
+        var fromWorkers = Scheduler(new WorkerThreadExecutor());
+        var reported = 0;
+        fromWorkers.OnSentenceReady = (_, _) => { Interlocked.Increment(ref reported); return Task.CompletedTask; };
+        fromWorkers.Initialize(Enumerable.Range(0, 20000).Select(i => new SentenceInfo(0, i, $"Sentence {i}.")).ToList());
+        await fromWorkers.OnViewportChangedAsync(new ViewportRange(0, 0), 1);
+        await TestReaderHost.WaitUntilAsync(() => fromWorkers.RunningCount == 0);
+        Assert.Equal((20000, 20000), (fromWorkers.TotalCompleted, reported));
+    }
+
+    /// <summary>Reports the sentences from several worker threads at once.</summary>
+    private sealed class WorkerThreadExecutor : ITranslationExecutor
+    {
+        public Task TranslateAsync(List<SentenceInfo> sentences, Func<SentenceInfo, string, Task> onSentenceReady, CancellationToken ct) =>
+            Task.WhenAll(sentences.Chunk(sentences.Count / 4).Select(part => Task.Factory.StartNew(() =>
+            {
+                foreach (var sentence in part)
+                    onSentenceReady(sentence, sentence.Text).GetAwaiter().GetResult();
+            }, TaskCreationOptions.LongRunning)));
     }
 
     [Fact]

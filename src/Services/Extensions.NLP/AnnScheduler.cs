@@ -35,8 +35,16 @@ public sealed class WordAnnotationScheduler
             .Where(paragraph => !string.IsNullOrWhiteSpace(paragraph.Text))
             .OrderBy(paragraph => paragraph.Index)
             .ToList();
-        _completedParagraphs.Clear();
         CancelAll();
+        _lock.Wait();
+        try
+        {
+            _completedParagraphs.Clear();
+        }
+        finally
+        {
+            _lock.Release();
+        }
     }
 
     public async Task OnViewportChangedAsync(

@@ -72,8 +72,9 @@ public class ReadAloudService : IReadAloudService
 
     public Task StopAsync()
     {
-        StopInternal();
+        // 先通知 Idle（当前句仍在），以免被当作全部播完
         SetState(ReadAloudState.Idle);
+        StopInternal();
         return Task.CompletedTask;
     }
 
@@ -167,6 +168,12 @@ public class ReadAloudService : IReadAloudService
         catch (OperationCanceledException)
         {
             // 正常取消（Pause/Stop/NextSentence），不处理
+        }
+        catch (Exception) when (!ct.IsCancellationRequested)
+        {
+            // 朗读设备出错：结束播放并通知
+            CurrentSentence = null;
+            SetState(ReadAloudState.Idle);
         }
     }
 

@@ -61,13 +61,21 @@ public sealed class TranslationScheduler
     /// <summary>Seeds the scheduler with all sentences in the current session.</summary>
     public void Initialize(List<SentenceInfo> allSentences)
     {
-        _allSentences = allSentences;
-        _cachedIds.Clear();
-        _submittedIds.Clear();
-        _completedIds.Clear();
         CancelAll();
-        TotalSubmitted = 0;
-        TotalCompleted = 0;
+        _lock.Wait();
+        try
+        {
+            _allSentences = allSentences;
+            _cachedIds.Clear();
+            _submittedIds.Clear();
+            _completedIds.Clear();
+            TotalSubmitted = 0;
+            TotalCompleted = 0;
+        }
+        finally
+        {
+            _lock.Release();
+        }
     }
 
     /// <summary>Marks a sentence as already resolved by an external cache.</summary>
@@ -117,6 +125,8 @@ public sealed class TranslationScheduler
             CancelRunningTasksNoLock(_ => true);
             TotalSubmitted = 0;
             TotalCompleted = 0;
+            _submittedIds.Clear();
+            _completedIds.Clear();
         }
         finally
         {
@@ -322,14 +332,22 @@ public sealed class TranslationScheduler
                 task.Sentences,
                 async (sentence, translation) =>
                 {
-                    _cachedIds.Add(sentence.Id);
-
-                    if (_completedIds.Add(sentence.Id))
+                    bool firstCompletion;
+                    await _lock.WaitAsync();
+                    try
                     {
-                        TotalCompleted++;
-                        if (OnSentenceReady is not null)
-                            await OnSentenceReady(sentence, translation);
+                        _cachedIds.Add(sentence.Id);
+                        firstCompletion = _completedIds.Add(sentence.Id);
+                        if (firstCompletion)
+                            TotalCompleted++;
                     }
+                    finally
+                    {
+                        _lock.Release();
+                    }
+
+                    if (firstCompletion && OnSentenceReady is not null)
+                        await OnSentenceReady(sentence, translation);
                 },
                 task.Cts.Token);
 
@@ -343,7 +361,15 @@ public sealed class TranslationScheduler
         catch (Exception ex)
         {
             task.Status = TranslationTaskStatus.Error;
-            _blockedGeneration = task.Generation;
+            await _lock.WaitAsync();
+            try
+            {
+                _blockedGeneration = task.Generation;
+            }
+            finally
+            {
+                _lock.Release();
+            }
             OnError?.Invoke(ex);
         }
         finally

@@ -28,8 +28,10 @@ public sealed class SilentTestReadAloudProvider : IReadAloudProvider, IDisposabl
         finally
         {
             if (ReferenceEquals(_speakCts, linkedCts))
+            {
                 _speakCts = null;
-            IsSpeaking = false;
+                IsSpeaking = false;
+            }
             linkedCts.Dispose();
         }
     }

@@ -75,14 +75,14 @@ public static class KeychainApiKeyProvider
             process.StartInfo.ArgumentList.Add(argument);
 
         process.Start();
-        var stdout = process.StandardOutput.ReadToEnd();
-        var stderr = process.StandardError.ReadToEnd();
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEndAsync();
         if (!process.WaitForExit((int)Timeout.TotalMilliseconds))
         {
             try { process.Kill(); } catch { }
             return (-1, string.Empty, "Timeout");
         }
 
-        return (process.ExitCode, stdout, stderr);
+        return (process.ExitCode, stdout.GetAwaiter().GetResult(), stderr.GetAwaiter().GetResult());
     }
 }
