@@ -1391,7 +1391,7 @@ public sealed class NlpTranslationWorkflow : IReaderTranslationWorkflow, IReader
             return [];
 
         if (!assistedReadingEnabled)
-            return [new WordTranslationScope(0, fullText)];
+            return [new WordTranslationScope(ViewportPriorityGrouper.VisiblePriority, fullText)];
 
         var paragraphJson = _pendingParagraphJson;
         if (string.IsNullOrWhiteSpace(paragraphJson))
@@ -1443,7 +1443,7 @@ public sealed class NlpTranslationWorkflow : IReaderTranslationWorkflow, IReader
         }
 
         if (paragraphs is not { Count: > 0 })
-            return [new WordTranslationScope(0, fullText)];
+            return [new WordTranslationScope(ViewportPriorityGrouper.VisiblePriority, fullText)];
 
         ViewportRange? viewport = null;
         try
@@ -1466,25 +1466,25 @@ public sealed class NlpTranslationWorkflow : IReaderTranslationWorkflow, IReader
         ct.ThrowIfCancellationRequested();
 
         if (viewport is null)
-            return [new WordTranslationScope(0, fullText)];
+            return [new WordTranslationScope(ViewportPriorityGrouper.VisiblePriority, fullText)];
 
         var sentenceInfos = paragraphs
             .Where(p => !string.IsNullOrWhiteSpace(p.Text))
             .Select(p => new SentenceInfo(p.Index, 0, p.Text!.Trim()))
             .ToList();
         if (sentenceInfos.Count == 0)
-            return [new WordTranslationScope(0, fullText)];
+            return [new WordTranslationScope(ViewportPriorityGrouper.VisiblePriority, fullText)];
 
         var totalParagraphs = Math.Max(1, sentenceInfos.Max(p => p.ParagraphIndex) + 1);
         var grouped = ViewportPriorityGrouper.Group(sentenceInfos, viewport, totalParagraphs);
 
         var seenWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var scopesList = new List<WordTranslationScope>(3);
-        AddWordTranslationScope(scopesList, priority: 0, grouped[0], seenWords);
-        AddWordTranslationScope(scopesList, priority: 1, grouped[1], seenWords);
-        AddWordTranslationScope(scopesList, priority: 2, grouped[2], seenWords);
+        AddWordTranslationScope(scopesList, ViewportPriorityGrouper.VisiblePriority, grouped[ViewportPriorityGrouper.VisiblePriority], seenWords);
+        AddWordTranslationScope(scopesList, ViewportPriorityGrouper.NearbyPriority, grouped[ViewportPriorityGrouper.NearbyPriority], seenWords);
+        AddWordTranslationScope(scopesList, ViewportPriorityGrouper.RestPriority, grouped[ViewportPriorityGrouper.RestPriority], seenWords);
 
-        return scopesList.Count == 0 ? [new WordTranslationScope(0, fullText)] : scopesList;
+        return scopesList.Count == 0 ? [new WordTranslationScope(ViewportPriorityGrouper.VisiblePriority, fullText)] : scopesList;
     }
 
     private static void AddWordTranslationScope(
@@ -1808,9 +1808,9 @@ public sealed class NlpTranslationWorkflow : IReaderTranslationWorkflow, IReader
         {
             Lanes = new Dictionary<int, TranslationSchedulerLaneOptions>
             {
-                [0] = new(DrainBatchSize: 1, ApiSubmitDebounceMs: 0),
-                [1] = new(DrainBatchSize: 2, ApiSubmitDebounceMs: 20),
-                [2] = new(DrainBatchSize: 0, ApiSubmitDebounceMs: 20)
+                [ViewportPriorityGrouper.VisiblePriority] = new(DrainBatchSize: 1, ApiSubmitDebounceMs: 0),
+                [ViewportPriorityGrouper.NearbyPriority] = new(DrainBatchSize: 2, ApiSubmitDebounceMs: 20),
+                [ViewportPriorityGrouper.RestPriority] = new(DrainBatchSize: 0, ApiSubmitDebounceMs: 20)
             }
         };
 

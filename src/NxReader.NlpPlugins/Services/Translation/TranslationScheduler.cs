@@ -94,18 +94,18 @@ public sealed class TranslationScheduler
         try
         {
             var groups = ViewportPriorityGrouper.Group(_allSentences, viewport, totalParagraphs);
-            var p0 = FilterUncached(groups[0]);
-            var p1 = FilterUncached(groups[1]);
+            var visible = FilterUncached(groups[ViewportPriorityGrouper.VisiblePriority]);
+            var nearby = FilterUncached(groups[ViewportPriorityGrouper.NearbyPriority]);
 
-            if (MatchesOutstandingWorkNoLock(p0, 0) && MatchesOutstandingWorkNoLock(p1, 1))
+            if (MatchesOutstandingWorkNoLock(visible, ViewportPriorityGrouper.VisiblePriority) && MatchesOutstandingWorkNoLock(nearby, ViewportPriorityGrouper.NearbyPriority))
                 return;
 
             var generation = Interlocked.Increment(ref _generation);
             CancelQueuedTasksNoLock(_ => true);
             CancelRunningTasksNoLock(_ => true);
 
-            EnqueueLaneTasksNoLock(p0, 0, generation);
-            EnqueueLaneTasksNoLock(p1, 1, generation);
+            EnqueueLaneTasksNoLock(visible, ViewportPriorityGrouper.VisiblePriority, generation);
+            EnqueueLaneTasksNoLock(nearby, ViewportPriorityGrouper.NearbyPriority, generation);
             PumpSchedulerNoLock();
         }
         finally

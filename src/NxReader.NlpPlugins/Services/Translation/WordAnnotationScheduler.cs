@@ -104,7 +104,7 @@ public sealed class WordAnnotationScheduler
     {
         var result = new List<WordAnnotationTask>();
 
-        foreach (var priority in new[] { 0, 1, 2 })
+        foreach (var priority in new[] { ViewportPriorityGrouper.VisiblePriority, ViewportPriorityGrouper.NearbyPriority, ViewportPriorityGrouper.RestPriority })
         {
             var paragraphs = grouped[priority]
                 .Where(paragraph => !_completedParagraphs.Contains(paragraph.Index))
@@ -158,7 +158,7 @@ public sealed class WordAnnotationScheduler
 
         try
         {
-            foreach (var priority in new[] { 0, 1, 2 })
+            foreach (var priority in new[] { ViewportPriorityGrouper.VisiblePriority, ViewportPriorityGrouper.NearbyPriority, ViewportPriorityGrouper.RestPriority })
             {
                 var laneTasks = tasks
                     .Where(task => task.Priority == priority)
