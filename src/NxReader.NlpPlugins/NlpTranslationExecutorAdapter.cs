@@ -9,7 +9,7 @@ namespace NxReader.NlpPlugins;
 /// </summary>
 internal sealed class NlpTranslationExecutorAdapter : NxReader.NlpPlugins.Services.Translation.ITranslationExecutor
 {
-    private readonly NxNlp.Translation.TranslationCoordinator _coordinator;
+    private readonly TranslationCoordinator _coordinator;
     private readonly string _contentId;
     private readonly string _sourceLang;
     private readonly string _targetLang;
@@ -18,7 +18,7 @@ internal sealed class NlpTranslationExecutorAdapter : NxReader.NlpPlugins.Servic
     private readonly string? _model;
 
     public NlpTranslationExecutorAdapter(
-        NxNlp.Translation.TranslationCoordinator coordinator,
+        TranslationCoordinator coordinator,
         string contentId,
         string sourceLang,
         string targetLang,
@@ -65,7 +65,7 @@ internal sealed class NlpTranslationExecutorAdapter : NxReader.NlpPlugins.Servic
 
         if (translationError is not null)
         {
-            throw new NxReader.Core.Services.Translation.TranslationException(translationError.Kind.ToString(), translationError.Message);
+            throw new TranslationException(translationError.Kind.ToString(), translationError.Message);
         }
     }
 }

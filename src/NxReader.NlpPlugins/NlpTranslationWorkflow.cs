@@ -488,8 +488,8 @@ public sealed class NlpTranslationWorkflow : IReaderTranslationWorkflow, IReader
             var fullText = _host.Content?.HtmlContent;
             if (!string.IsNullOrWhiteSpace(fullText))
             {
-                var extracted = System.Text.RegularExpressions.Regex.Replace(fullText, "<[^>]+>", " ");
-                extracted = System.Net.WebUtility.HtmlDecode(extracted);
+                var extracted = Regex.Replace(fullText, "<[^>]+>", " ");
+                extracted = WebUtility.HtmlDecode(extracted);
                 await _readerAnnotationPlugin.ClearSentenceCacheAsync(
                     extracted,
                     _host.SourceLanguage,
@@ -933,9 +933,9 @@ public sealed class NlpTranslationWorkflow : IReaderTranslationWorkflow, IReader
         }
         catch (OperationCanceledException)
         {
-            var transportMode = ReaderModeState.GetAnnotationTransportMode(_host.EasyReadMode);
-            var wordOvly = ReaderModeState.UsesWordOverlayTransport(_host.EasyReadMode);
-            return SerializeResult(transportMode, wordOvly, _host.SourceLanguage, new Dictionary<string, object>(), null, 0);
+            var annotationTransportMode = ReaderModeState.GetAnnotationTransportMode(_host.EasyReadMode);
+            var wordOverlay = ReaderModeState.UsesWordOverlayTransport(_host.EasyReadMode);
+            return SerializeResult(annotationTransportMode, wordOverlay, _host.SourceLanguage, new Dictionary<string, object>(), null, 0);
         }
         finally
         {
@@ -1185,7 +1185,7 @@ public sealed class NlpTranslationWorkflow : IReaderTranslationWorkflow, IReader
         _wordAnnotationSession?.Scheduler.CancelAll();
         _wordAnnotationSession = session;
 
-        scheduler.OnBatchReady = async (batchResults, total, completed) =>
+        scheduler.OnBatchReady = async (batchResults, completedCount, totalCount) =>
         {
             var sentenceTranslationsSnapshot = GetSentenceTranslationsSnapshot(session);
             await HandleWordTranslationBatchReadyAsync(
@@ -1877,7 +1877,7 @@ public sealed class NlpTranslationWorkflow : IReaderTranslationWorkflow, IReader
 
     private static string ExtractReadableText(string html)
     {
-        var noHtml = Regex.Replace(
+        return Regex.Replace(
             Regex.Replace(
                 Regex.Replace(
                     WebUtility.HtmlDecode(
@@ -1891,7 +1891,6 @@ public sealed class NlpTranslationWorkflow : IReaderTranslationWorkflow, IReader
                 "\n").Trim(),
             @"\s+([.!?,;:。！？，；：])",
             "$1");
-        return noHtml;
     }
 
     private static List<string> SplitSentences(string text)
@@ -1959,8 +1958,8 @@ public sealed class NlpTranslationWorkflow : IReaderTranslationWorkflow, IReader
 
     private static string BuildTranslationErrorMessage(Exception ex)
     {
-        var kind = (ex as NxReader.Core.Services.Translation.TranslationException)?.Kind ?? "";
-        var message = kind switch
+        var kind = (ex as TranslationException)?.Kind ?? "";
+        return kind switch
         {
             "ApiKeyMissing" => "API Key not configured",
             "Unauthorized" => "API Key invalid, please check settings",
@@ -1969,8 +1968,6 @@ public sealed class NlpTranslationWorkflow : IReaderTranslationWorkflow, IReader
                 "API request timed out, please check network",
             _ => $"Translation failed: {ex.Message}"
         };
-
-        return message;
     }
 
     private static Dictionary<string, AnnotationWordResult> BuildDeterministicWordResults(string? text)
